@@ -10,8 +10,8 @@ other_arguments_exit_2() {
     rc=0; setup /test-install || rc=$?; [ $rc = 2 ]
 }
 outside_temp_is_refused() {
-    out=$(mktemp -d -p "$PWD"); trap 'rm -rf "$out"' EXIT
-    rc=0; setup /test-install "$out" || rc=$?; [ $rc = 1 ]
+    d=$(mktemp -d); out=$d/out; mkdir "$d/temp" "$out"
+    rc=0; TMPDIR=$d/temp setup /test-install "$out" || rc=$?; [ $rc = 1 ]
     grep -qF "Тестовая установка возможна только во временной папке." "$err"
     [ -z "$(ls -A "$out")" ]
 }
