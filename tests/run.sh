@@ -21,7 +21,7 @@ install_and_reinstall() {
     diff -r src/payload "$d/$app"
     grep -qxF -- "-NoProfile -STA -WindowStyle Hidden -ExecutionPolicy Bypass -File \"$d/$app/Panel.ps1\"" "$d/$links/Боковая панель задач.lnk"
     grep -qxF -- "-NoProfile -STA -WindowStyle Hidden -ExecutionPolicy Bypass -File \"$d/$app/Uninstall.ps1\"" "$d/$links/Удаление.lnk"
-    grep -qxF "$d/$app/assets\\panel.ico,0" "$d/$links/Удаление.lnk"
+    [ "$(grep -lxF "$d/$app/assets\\panel.ico,0" "$d/$links"/*.lnk | wc -l)" = 2 ]
     [ "$(find "$d" -type f | wc -l)" = 5 ]
     echo changed > "$d/$app/Panel.ps1"
     setup /test-install "$d"
