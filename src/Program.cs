@@ -48,7 +48,7 @@ internal static class Setup {
     private static void Install(string app, string programs) {
         List<Change> changes = new List<Change>();
         try {
-            using (Stream manifest = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip")) using (ZipArchive zip = new ZipArchive(manifest, ZipArchiveMode.Read)) {
+            using (Stream payload = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip")) using (ZipArchive zip = new ZipArchive(payload, ZipArchiveMode.Read)) {
                 foreach (ZipArchiveEntry entry in zip.Entries) {
                     string output = Child(app, entry.FullName);
                     InstallFile(output, file => { using (Stream input = entry.Open()) using (Stream target = File.Create(file)) input.CopyTo(target); }, changes);
