@@ -90,9 +90,9 @@ internal static class Setup {
             if (test) {
                 // Trimming the trailing separator keeps the path comparable; the prefix check
                 // restricts test installs to paths under the user's temp folder.
-                string temp = Path.GetFullPath(args[1]).TrimEnd(Path.DirectorySeparatorChar);
-                if (!temp.StartsWith(Path.GetTempPath(), StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("Тестовая установка возможна только во временной папке.");
-                local = Child(temp, "LocalAppData"); programs = Child(temp, "Programs");
+                string root = Path.GetFullPath(args[1]).TrimEnd(Path.DirectorySeparatorChar);
+                if (!root.StartsWith(Path.GetTempPath(), StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("Тестовая установка возможна только во временной папке.");
+                local = Child(root, "LocalAppData"); programs = Child(root, "Programs");
             } else if (args.Length != 0) return 2;
             string app = Child(local, "CodexTaskPanel");
             if (!test && MessageBox.Show("Установить панель для текущего пользователя?\n\n" + app, Title, MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return 0;
